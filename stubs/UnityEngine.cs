@@ -555,17 +555,14 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        MaterialPropertyBlock _propertyBlock;
-
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
 
-        // Null takes the block off, so the shared material alone is drawn.
+        // Nothing is drawn here, so no block is kept.
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
-            _propertyBlock = properties;
         }
     }
 
