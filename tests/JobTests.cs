@@ -163,8 +163,11 @@ namespace CrackToolRack.Tests
         public void Rack_beds_pull_their_clamps_together_and_other_beds_are_left_alone()
         {
             Transform rack = PlaceRack(0).transform;
-            float[] slots = Enumerable.Range(0, 4).Select(i => rack.GetChild(i).localPosition.x).ToArray();
-            Assert.Equal(new[] { -0.63f, -0.21f, 0.21f, 0.63f }, slots, new Tolerance());
+            float[] slots = { -0.63f, -0.21f, 0.21f, 0.63f };
+            for (int i = 0; i < slots.Length; i++)
+            {
+                Assert.Equal(slots[i], rack.GetChild(i).localPosition.x, 1e-4f);
+            }
 
             var cart = new GameObject("Cart");
             var slot = new GameObject("Slot1");
@@ -295,19 +298,6 @@ namespace CrackToolRack.Tests
         static void Traverse(object owner, string method, params object[] arguments)
         {
             HarmonyLib.Traverse.Create(owner).Method(method, arguments).GetValue();
-        }
-
-        sealed class Tolerance : IEqualityComparer<float>
-        {
-            public bool Equals(float a, float b)
-            {
-                return System.Math.Abs(a - b) < 1e-4f;
-            }
-
-            public int GetHashCode(float value)
-            {
-                return 0;
-            }
         }
     }
 }
