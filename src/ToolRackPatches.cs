@@ -12,8 +12,6 @@ using UnityEngine;
 
 namespace CrackToolRack;
 
-// ------------------------------------------------------------------ /scaffold/ scaffoldmanager leaf patches -----------------------------
-
 [HarmonyPatch(typeof(ScaffoldManager), "Awake")]
 internal static class ScaffoldManagerAwakePatch
 {
@@ -25,8 +23,6 @@ internal static class ScaffoldManagerAwakePatch
         => ToolRackPlugin.OnScaffoldManagerAwake(__instance);
 }
 
-// ------------------------------------------------------------------ /scaffold/ cartcargobed leaf patches -----------------------------
-
 [HarmonyPatch(typeof(CartCargoBed), "Awake")]
 internal static class CartCargoBedAwakePatch
 {
@@ -34,8 +30,6 @@ internal static class CartCargoBedAwakePatch
     static void Postfix(CartCargoBed __instance)
         => ToolRackPlugin.OnCartCargoBedAwake(__instance);
 }
-
-// ------------------------------------------------------------------ /scaffold/ toolbox leaf patches -----------------------------
 
 /// <summary>Adds the Tool Rack piece to a Toolbox when it wakes.</summary>
 [HarmonyPatch(typeof(Toolbox), "Awake")]
@@ -100,8 +94,6 @@ internal static class ToolboxActionPromptsPatch
     }
 }
 
-// ------------------------------------------------------------------ /scaffold/ placement wireup (ghost preview + manager state) -----------------------------
-
 [HarmonyPatch(typeof(PlacementGhost), "UpdatePreview")]
 internal static class PlacementGhostUpdatePreviewPatch
 {
@@ -149,8 +141,6 @@ internal static class ScaffoldManagerLoadSnapshotPatch
         => ToolRackPlugin.OnSnapshotPostfix();
 }
 
-// ------------------------------------------------------------------ /scaffold/ destroy hook -----------------------------
-
 [HarmonyPatch(typeof(ScaffoldManager), "OnDestroy")]
 internal static class ScaffoldManagerDestroyPatch
 {
@@ -158,8 +148,6 @@ internal static class ScaffoldManagerDestroyPatch
     static void Postfix(ScaffoldManager __instance)
         => ToolRackPlugin.OnScaffoldManagerDestroyed(__instance);
 }
-
-// ------------------------------------------------------------------ /scaffold/ localization fallback -----------------------------
 
 /// <summary>Supplies the Tool Rack's own strings for its localization keys
 /// and leaves every other key to the vanilla lookup.</summary>
