@@ -752,7 +752,7 @@ namespace CrackToolRack
                 // _previewMaterial is cleared by HidePreview, so this is true on the first tint
                 // after each rebuild and whenever the material reference changes. That limits the
                 // log below to those moments.
-                bool shaderSwapped = !ReferenceEquals(tint, _previewMaterial);
+                bool materialSwapped = !ReferenceEquals(tint, _previewMaterial);
                 _previewMaterial = tint;
                 Renderer[] renderers = _previewRoot.GetComponentsInChildren<Renderer>(true);
                 for (int i = 0; i < renderers.Length; i++)
@@ -770,7 +770,7 @@ namespace CrackToolRack
                     renderer.sharedMaterial = tint;
                 }
 
-                if (shaderSwapped)
+                if (materialSwapped)
                 {
                     Renderer first = renderers.Length > 0 ? renderers[0] : null;
                     Log?.LogInfo("[ToolRack] preview material: " + tint.name + " on " + renderers.Length + " renderers"
