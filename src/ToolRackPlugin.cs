@@ -654,7 +654,7 @@ namespace CrackToolRack
                 - rotation * frameShift
                 + baseRotation * new Vector3(sideSign * _forwardOffset.Value, 0f, 0f);
 
-            NetworkIdentity rack = UnityEngine.Object.Instantiate(prefab, position, rotation);
+            NetworkIdentity rack = Instantiate(prefab, position, rotation);
             rack.name = "ToolRack_" + pieceId;
             // Spawn is called before the rack is tracked. Once spawned, the rack replicates to
             // clients, and the bed's awake hook on each peer compresses its slots.
